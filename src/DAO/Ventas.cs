@@ -1,8 +1,6 @@
 using System;
 using MySql.Data.MySqlClient;
 using CALRIZO.GenerarXmlFirmas;
-using CALRIZO.Mail;
-using CALRIZO.GenerarPdf;
 
 namespace CALRIZO.DAO {
     public class Ventas {

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Xml;
 using System.IO;
-using CALRIZO.Templates;
 using CALRIZO.Methods;
 
 namespace CALRIZO.GenerarXmlFirmas
