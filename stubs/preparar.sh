@@ -7,7 +7,7 @@ set -e
 cd "$(dirname "$0")/.."
 
 faltan=""
-for p in mono-devel mariadb-server xvfb xdotool; do dpkg -s "$p" >/dev/null 2>&1 || faltan="$faltan $p"; done
+for p in mono-devel mariadb-server xvfb; do dpkg -s "$p" >/dev/null 2>&1 || faltan="$faltan $p"; done
 if [ -n "$faltan" ]; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y $faltan
@@ -38,3 +38,10 @@ fi
 $SQL bdseben -e "INSERT INTO empresa (rUTEmisor, rznSocEmisor, giroEmisor, dirOrigen, cmnaOrigen, certificado)
   SELECT '76123456-0', 'Comercial Calrizo de Prueba', 'Venta al por menor', 'Calle Falsa 123', 'Santiago', '$CN'
   FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM empresa)"
+
+# El SII de prueba (stubs/SiiServidor) en localhost:18090, si no está corriendo.
+if ! (exec 3<>/dev/tcp/127.0.0.1/18090) 2>/dev/null; then
+  dotnet build stubs/SiiServidor -v q -nologo
+  (mono stubs/SiiServidor/bin/Debug/net48/SiiServidor.exe 18090 >/dev/null 2>&1 &)
+  for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/18090) 2>/dev/null && break; sleep 1; done
+fi

@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using CALRIZO.DAO;
 using MySql.Data.MySqlClient;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 
@@ -22,6 +23,7 @@ namespace CALRIZO.EnvioSII
     public class SiiBoletaSender
     {
         private static readonly HttpClient client = new HttpClient();
+        private static readonly string urlApiSii = ConfigurationManager.AppSettings["UrlApiSii"];
 
         private string SignSeed(string valorsemilla)
         {
@@ -122,12 +124,12 @@ namespace CALRIZO.EnvioSII
                 return null;
             }
 
-            string urlToken = "https://apicert.sii.cl/recursos/v1/boleta.electronica.token"; //certificacion
+            string urlToken = urlApiSii + "boleta.electronica.token"; //certificacion
 
             try
             {
                 // 1. Obtener la semilla
-                HttpWebRequest seedRequest = (HttpWebRequest)WebRequest.Create("https://apicert.sii.cl/recursos/v1/boleta.electronica.semilla");
+                HttpWebRequest seedRequest = (HttpWebRequest)WebRequest.Create(urlApiSii + "boleta.electronica.semilla");
                 seedRequest.Method = "GET";
                 seedRequest.Accept = "application/xml";
                 using (HttpWebResponse seedResponse = (HttpWebResponse)seedRequest.GetResponse())
@@ -228,7 +230,7 @@ namespace CALRIZO.EnvioSII
         public string ConsultarTrack(string rutEmpresa, long track, string token)
         {
             string respuesta = string.Empty;
-            string url = $"https://apicert.sii.cl/recursos/v1/boleta.electronica.envio/{rutEmpresa}-{track}";
+            string url = $"{urlApiSii}boleta.electronica.envio/{rutEmpresa}-{track}";
 
             try
             {
@@ -279,7 +281,7 @@ namespace CALRIZO.EnvioSII
                 string fechaEmision = fchEmi.ToString("dd-MM-yyyy");
                 // With dte 39 and folio 120, the path ends in "{rutEmpresa}-39-120/estado?", and
                 // the query string is appended to it.
-                string url = $"https://apicert.sii.cl/recursos/v1/boleta.electronica/{rutEmpresa}-{dte}-{folio}/estado?";
+                string url = $"{urlApiSii}boleta.electronica/{rutEmpresa}-{dte}-{folio}/estado?";
                 url += $"rut_receptor={rutReceptor}&dv_receptor={dvReceptor}&monto={monto}&fechaEmision={fechaEmision}";
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -382,7 +384,7 @@ namespace CALRIZO.EnvioSII
             int trackid = -1;
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://pangal.sii.cl/recursos/v1/boleta.electronica.envio");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["UrlEnvioSii"] + "boleta.electronica.envio");
                 request.Method = "POST";
                 request.UserAgent = "Mozilla/4.0 (compatible; PROG 1.0; Windows NT)";
                 // The boundary comes from the current tick count in hex. It must not occur
@@ -475,7 +477,7 @@ namespace CALRIZO.EnvioSII
                 using (Ping ping = new Ping())
                 {
                     // Intenta hacer ping a un sitio web conocido (Google en este caso)
-                    PingReply reply = ping.Send("google.com");
+                    PingReply reply = ping.Send(ConfigurationManager.AppSettings["HostPing"]);
                     return reply.Status == IPStatus.Success;
                 }
             }
