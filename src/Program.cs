@@ -25,6 +25,8 @@ namespace CALRIZO
                 MessageBox.Show("No hay una empresa registrada. La aplicacion se va a Cerrar.", "CALRIZO");
                 return;
             }
+
+            Application.Run(new FormPrincipal());
         }
     }
 }
