@@ -44,14 +44,14 @@ namespace CALRIZO.Tests
         [Fact]
         public void VentaAfectoGuardaBoleta39Firmada()
         {
-            new Ventas().AgregarVentas(1190, 1190, 0, 0);
+            new Ventas().AgregarVentas(1690, 1190, 500, 0);
             var v = UltimaVenta();
-            Assert.Equal((39, 1000, 190), (v.dte, v.neto, v.iva));
+            Assert.Equal((39, 1000, 190, 500), (v.dte, v.neto, v.iva, v.exento));
 
             XmlDocument doc = EnvioFirmado("DTE39F" + v.folio + ".xml");
             Assert.Equal(v.folio.ToString(), Valor(doc, "Folio"));
-            Assert.Equal("1190", Valor(doc, "MntTotal"));
-            Assert.Null(Valor(doc, "MntExe"));
+            Assert.Equal("1690", Valor(doc, "MntTotal"));
+            Assert.Equal("500", Valor(doc, "MntExe"));
         }
 
         [Fact]
