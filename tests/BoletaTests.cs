@@ -30,6 +30,7 @@ namespace CALRIZO.Tests
             var doc = new XmlDocument { PreserveWhitespace = true };
             doc.Load(ruta);
             Assert.Equal("EnvioBOLETA", doc.DocumentElement.LocalName);
+            Assert.Equal("http://www.sii.cl/SiiDte EnvioBOLETA_v11.xsd", doc.DocumentElement.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
             var firma = new SignedXml(doc);
             firma.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
             Assert.True(firma.CheckSignature());

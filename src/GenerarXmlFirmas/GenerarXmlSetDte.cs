@@ -31,7 +31,7 @@ namespace CALRIZO.GenerarXmlFirmas
             EnvioDTE.SetAttribute("version", "1.0");
             // This declares the xsi prefix before schemaLocation uses it.
             EnvioDTE.SetAttribute("xmlns:xsi", @"http://www.w3.org/2001/XMLSchema-instance");
-            EnvioDTE.SetAttribute("xsi:schemaLocation", @"http://www.sii.cl/SiiDte EnvioBOLETA_v11.xsd");
+            EnvioDTE.SetAttribute("schemaLocation", @"http://www.w3.org/2001/XMLSchema-instance", @"http://www.sii.cl/SiiDte EnvioBOLETA_v11.xsd");
             //SetDTE
             XmlElement SetDTE = xmlCompleto.CreateElement("SetDTE", EnvioDTE.NamespaceURI);//Elemento que estaremos añadiendo al xmlCompleto
             SetDTE.SetAttribute("ID", "IdDoc");//Creamos el tipo de dato que compone nuestro Elemento
@@ -141,7 +141,7 @@ namespace CALRIZO.GenerarXmlFirmas
             XmlElement EnvioDTE = xmlCompleto.CreateElement("EnvioBOLETA", @"http://www.sii.cl/SiiDte");
             EnvioDTE.SetAttribute("version", "1.0");
             EnvioDTE.SetAttribute("xmlns:xsi", @"http://www.w3.org/2001/XMLSchema-instance");
-            EnvioDTE.SetAttribute("xsi:schemaLocation", @"http://www.sii.cl/SiiDte EnvioBOLETA_v11.xsd");
+            EnvioDTE.SetAttribute("schemaLocation", @"http://www.w3.org/2001/XMLSchema-instance", @"http://www.sii.cl/SiiDte EnvioBOLETA_v11.xsd");
             //SetDTE
             XmlElement SetDTE = xmlCompleto.CreateElement("SetDTE", EnvioDTE.NamespaceURI);//Elemento que estaremos añadiendo al xmlCompleto
             SetDTE.SetAttribute("ID", "IdDoc");//Creamos el tipo de dato que compone nuestro Elemento
