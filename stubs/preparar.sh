@@ -36,7 +36,7 @@ if ! certmgr -list -c My 2>/dev/null | grep -q "CN=$CN"; then
 fi
 
 $SQL bdseben -e "INSERT INTO empresa (rUTEmisor, rznSocEmisor, giroEmisor, dirOrigen, cmnaOrigen, certificado)
-  SELECT '76123456-0', 'Comercial Calrizo de Prueba', 'Venta al por menor', 'Calle Falsa 123', 'Santiago', '$CN'
+  SELECT '76123456-0', 'Comercial Calrizo de Prueba', 'Venta al por menor', 'Av. Grecia 8735', 'Peñalolén', '$CN'
   FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM empresa)"
 
 # El SII de prueba (stubs/SiiServidor) en localhost:18090, si no está corriendo.

@@ -32,9 +32,22 @@ namespace CALRIZO.Tests
             new Ventas().AgregarVentas(300, 0, 300, 0);
             var noEnviada = BoletaTests.UltimaVenta();
 
+            long conexiones = Conexiones();
             sii.ConsultarEstadoBol();
+            // Cada venta pide un token: la conexión con que se firma la semilla vuelve al pool.
+            Assert.True(Conexiones() <= conexiones + 1);
             Assert.Equal("DOK", EstadoSii(enviada.idVenta));
             Assert.Equal("FAU", EstadoSii(noEnviada.idVenta));
+        }
+
+        // Sin el privilegio PROCESS, processlist muestra solo las conexiones de user_velvivel.
+        static long Conexiones()
+        {
+            using (MySqlConnection conn = new ConexionDB().Conectar())
+            using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM information_schema.processlist", conn))
+            {
+                return (long)cmd.ExecuteScalar();
+            }
         }
 
         static string EstadoSii(int idVenta)

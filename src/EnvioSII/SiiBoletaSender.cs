@@ -30,8 +30,7 @@ namespace CALRIZO.EnvioSII
             string ncertificado = "";
 
             ConexionDB dba = new ConexionDB();
-            MySqlConnection conn = dba.Conectar();
-
+            using (MySqlConnection conn = dba.Conectar())
             using (var cmd20 = new MySqlCommand("SELECT * FROM `ver_enxml`", conn))
             using (var reader = cmd20.ExecuteReader())
             {
@@ -111,8 +110,8 @@ namespace CALRIZO.EnvioSII
         /// <summary>
         /// The result is null when the ping fails or the seed request throws. It is empty when the
         /// token step fails or has no TOKEN element, so callers must treat both null and empty as
-        /// having no token. A non-OK seed status or a missing SEMILLA only shows a message, and
-        /// execution still goes on to signing.
+        /// having no token. A non-OK seed status or a missing SEMILLA shows a message and also
+        /// gives null, before any signing.
         /// </summary>
         public string AutenSII()
         {
@@ -153,12 +152,14 @@ namespace CALRIZO.EnvioSII
                             if (SEMILLA == null)
                             {
                                 MessageBox.Show("No se pudo obtener la semilla.");
+                                return null;
                             }
                         }
                     }
                     else
                     {
                         MessageBox.Show("Error en la solicitud: " + seedResponse.StatusCode.ToString());
+                        return null;
                     }
                 }
             }
@@ -353,9 +354,12 @@ namespace CALRIZO.EnvioSII
 
                 foreach (var (rutEmpresa, dte, folio, fchEmi, total, idVenta) in resultados)
                 {
-                    // Whatever comes back is stored, including "Error..." text. Such rows are no
-                    // longer empty, so later runs select them again only if their value is 'FAU'.
+                    // An "Error..." answer is not stored: the row stays empty, so a later run asks again.
                     string respuesta = ConsultarFolio(rutEmpresa, dte, folio, fchEmi, "66666666", "6", total);
+                    if (respuesta.StartsWith("Error"))
+                    {
+                        continue;
+                    }
 
                     using (MySqlCommand cmdUpdate = new MySqlCommand("UPDATE ventas SET estadosii = @respuesta WHERE id_venta = @id", conn))
                     {
@@ -394,14 +398,14 @@ namespace CALRIZO.EnvioSII
                 request.Headers.Add("Cookie", "TOKEN=" + token);
                 request.Accept = "application/json";
 
-                string file = System.IO.File.ReadAllText(archivoPath);
+                string file = System.IO.File.ReadAllText(archivoPath, Encoding.GetEncoding("ISO-8859-1"));
 
                 using (var requestStream = request.GetRequestStream())
                 {
                     // WriteLine ends lines with CRLF on Windows, which is the line ending
                     // multipart bodies require. Closing the writer also closes the request stream,
                     // so it has to happen before GetResponse.
-                    var writer = new System.IO.StreamWriter(requestStream);
+                    var writer = new System.IO.StreamWriter(requestStream, Encoding.GetEncoding("ISO-8859-1"));
                     writer.WriteLine("--" + boundary);
                     writer.WriteLine("Content-Disposition: form-data; name=\"rutSender\"");
                     writer.WriteLine();

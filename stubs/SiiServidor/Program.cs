@@ -49,7 +49,9 @@ namespace SiiServidor
         {
             HttpListenerRequest req = ctx.Request;
             string recurso = req.Url.AbsolutePath.Substring(Base.Length);
-            string cuerpo = new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd();
+            // El envío (multipart) lleva el archivo en ISO-8859-1, como declara su parte; lo demás va en UTF-8.
+            Encoding codificacion = (req.ContentType ?? "").StartsWith("multipart/") ? Encoding.GetEncoding("ISO-8859-1") : Encoding.UTF8;
+            string cuerpo = new StreamReader(req.InputStream, codificacion).ReadToEnd();
 
             if (req.HttpMethod == "GET" && recurso == "boleta.electronica.semilla")
             {
