@@ -32,7 +32,7 @@ namespace CALRIZO
             }
         }
 
-        private string EjecutarComando(string nombreComando, string argumentos)
+        private string EjecutarComando(string nombreComando, string argumentos, bool esperar = true)
         {
             // Verb "runas" only takes effect when UseShellExecute is true, and output cannot be
             // redirected in that mode, so the command's output is never captured.
@@ -53,10 +53,18 @@ namespace CALRIZO
                 {
 
                     // Waiting keeps the install steps in order: each command finishes before the
-                    // next starts.
+                    // next starts. A server started in console mode does not end, so it is not
+                    // waited for.
+                    if (!esperar)
+                    {
+                        return "Instalación completada.";
+                    }
                     proc.WaitForExit();
-                    // This text is returned for any exit code; only a failure to start the process
-                    // yields the error text.
+                    // A nonzero exit code is a failed step, reported like a failure to start.
+                    if (proc.ExitCode != 0)
+                    {
+                        return "Ocurrió un error: código de salida " + proc.ExitCode;
+                    }
                     return "Instalación completada.";
                 }
             }
@@ -112,9 +120,9 @@ namespace CALRIZO
 
                 // 3. Iniciar el servicio MySQL
                 EjecutarComando("net", "start MySQL57");
-                string verificarPuerto = EjecutarComando("netstat", "-ano | findstr :3306");
+                string verificarPuerto = EjecutarComando("cmd.exe", "/c netstat -ano | findstr :3306");
                 MessageBox.Show("Verificación del puerto:\n" + verificarPuerto);
-                EjecutarComando(@"""C:\Program Files (x86)\MySQL\MySQL Server 5.7\bin\mysqld.exe""", @"--console");
+                EjecutarComando(@"""C:\Program Files (x86)\MySQL\MySQL Server 5.7\bin\mysqld.exe""", @"--console", false);
             }
             catch (Exception ex)
             {
