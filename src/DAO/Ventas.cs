@@ -35,20 +35,20 @@ namespace CALRIZO.DAO {
                 using (MySqlDataReader reader = comando.ExecuteReader()) {
                     if (reader.Read()) {
                         int folio = reader.GetInt32(0);
-                        long ed_idx = reader.GetInt64(1);
+                        long idVenta = reader.GetInt64(1);
                         DateTime fecha = reader.GetDateTime(2);
-                        // The row is read as folio, ed_idx, fecha by position. With no row, no
+                        // The row is read as folio, idVenta, fecha by position. With no row, no
                         // document is generated.
                         reader.Close();
 
                         // Método para pasar los datos
-                        GenerarXmlDTE ob74 = new GenerarXmlDTE();
+                        GenerarXmlDTE generarXml = new GenerarXmlDTE();
                         
 
                         if (dteIn == 39) {
-                            ob74.Xml39(folio, montoExento, montoAfecto, montoNeto, montoIva, total, ed_idx, fecha);
+                            generarXml.Xml39(folio, montoExento, montoAfecto, montoNeto, montoIva, total, idVenta, fecha);
                         } else if (dteIn == 41) {
-                            ob74.Xml41(folio, montoExento, montoAfecto, montoNeto, montoIva, total, ed_idx, fecha);
+                            generarXml.Xml41(folio, montoExento, montoAfecto, montoNeto, montoIva, total, idVenta, fecha);
                         }
                     }
                 }

@@ -31,8 +31,8 @@ namespace CALRIZO.EnvioSII
 
             ConexionDB dba = new ConexionDB();
             using (MySqlConnection conn = dba.Conectar())
-            using (var cmd20 = new MySqlCommand("SELECT * FROM `ver_enxml`", conn))
-            using (var reader = cmd20.ExecuteReader())
+            using (var cmd = new MySqlCommand("SELECT * FROM `ver_enxml`", conn))
+            using (var reader = cmd.ExecuteReader())
             {
                 if (reader.Read())
                 {
@@ -41,8 +41,8 @@ namespace CALRIZO.EnvioSII
                 }
             }
             string Id_Certificado = ncertificado;
-            CertificadoDigi Certificancion = new CertificadoDigi();
-            var cert = Certificancion.BuscarCertificado(Id_Certificado);
+            CertificadoDigi certificadoDigi = new CertificadoDigi();
+            var cert = certificadoDigi.BuscarCertificado(Id_Certificado);
             if (cert == null)
             {
                 throw new Exception("Certificado no encontrado.");

@@ -9,12 +9,12 @@ namespace CALRIZO.GenerarXmlFirmas
     {
         private const string NsSii = "http://www.sii.cl/SiiDte";
 
-        public void Xml39(int folio, int montoExento, int montoAfecto, int montoNeto, int montoIva, int total, long ed_idx, DateTime fecha)
+        public void Xml39(int folio, int montoExento, int montoAfecto, int montoNeto, int montoIva, int total, long idVenta, DateTime fecha)
         {
             GenerarXmlBoleta(39, folio, montoExento, montoNeto, montoIva, total, fecha);
         }
 
-        public void Xml41(int folio, int montoExento, int montoAfecto, int montoNeto, int montoIva, int total, long ed_idx, DateTime fecha)
+        public void Xml41(int folio, int montoExento, int montoAfecto, int montoNeto, int montoIva, int total, long idVenta, DateTime fecha)
         {
             GenerarXmlBoleta(41, folio, montoExento, montoNeto, montoIva, total, fecha);
         }

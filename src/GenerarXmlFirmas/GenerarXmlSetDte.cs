@@ -125,10 +125,9 @@ namespace CALRIZO.GenerarXmlFirmas
         /// </summary>
         public void GenerarReenvioXmlSetDteBol(string xmlString, string tpoDte, string fol)
         {
-            // Despite its name, this holds the output file path. For example, fol "125" gives a
-            // file name ending in DTE39F125.xml, and an existing file with that name is
-            // overwritten.
-            String rutEmisor = "C:\\Users\\usuario\\OneDrive\\Desktop\\Pruebas\\39\\DTE39F"+fol+".xml";
+            // For example, fol "125" gives a file name ending in DTE39F125.xml, and an existing
+            // file with that name is overwritten.
+            String rutaXml = "C:\\Users\\usuario\\OneDrive\\Desktop\\Pruebas\\39\\DTE39F"+fol+".xml";
             String rutSender = "12345678-5";
             String rutCompany = "76123456-0";
             DateTime now = DateTime.Now;
@@ -202,14 +201,14 @@ namespace CALRIZO.GenerarXmlFirmas
                 OmitXmlDeclaration = false
             };
 
-            using (XmlWriter Xwriter = XmlWriter.Create(rutEmisor, settings))
+            using (XmlWriter Xwriter = XmlWriter.Create(rutaXml, settings))
             {
                 xmlCompleto.Save(Xwriter);
             }
 
             //Creacion de  Firma de Documento
             FirmaSetDTE firma = new FirmaSetDTE();
-            firma.FirmaDocumentXml(rutEmisor);
+            firma.FirmaDocumentXml(rutaXml);
 
         }
     }

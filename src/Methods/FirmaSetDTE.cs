@@ -30,8 +30,8 @@ namespace CALRIZO.Methods
                     ncertificado = reader.GetString(6);
                 }
             }
-            CertificadoDigi Certificancion = new CertificadoDigi();
-            var cert = Certificancion.BuscarCertificado(ncertificado);
+            CertificadoDigi certificadoDigi = new CertificadoDigi();
+            var cert = certificadoDigi.BuscarCertificado(ncertificado);
             if (cert == null)
             {
                 throw new Exception("Certificado no encontrado.");
