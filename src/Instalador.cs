@@ -81,7 +81,6 @@ namespace CALRIZO
         private void ExecuteSqlScript(string scriptPath)
         {
             string script = File.ReadAllText(scriptPath);
-            string[] commands = script.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
             using (MySqlConnection conn = new MySqlConnection(@"Server=localhost;Database=mysql;User ID=root;Password=YOUR_PASSWORD;"))
             {

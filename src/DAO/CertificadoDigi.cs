@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 namespace CALRIZO.DAO {
     public class CertificadoDigi {
-        private string subjectName;
         // Método para buscar el certificado por su Subject Name
         public X509Certificate2 BuscarCertificado(string subjectName) {
             // Abrir el almacén de certificados del usuario

@@ -40,9 +40,8 @@ namespace CALRIZO.EnvioSII
                     reader.Close();
                 }
             }
-            string Id_Certificado = ncertificado;
             CertificadoDigi certificadoDigi = new CertificadoDigi();
-            var cert = certificadoDigi.BuscarCertificado(Id_Certificado);
+            var cert = certificadoDigi.BuscarCertificado(ncertificado);
             if (cert == null)
             {
                 throw new Exception("Certificado no encontrado.");
